@@ -67,7 +67,7 @@ internal partial class SelteBexPlayer : Form
         {
             var minutes = value;
             var button = new Button { Text = value == 30 ? "30분" : (value / 60) + "시간", AutoSize = true };
-            button.Click += delegate { RequestEndSchedule(minutes); };
+            button.Click += delegate { endHours.Value = minutes / 60; endMinutes.Value = minutes % 60; RequestEndSchedule(false); };
             presets.Controls.Add(button);
         }
         panel.Controls.Add(presets, 0, 2);
@@ -204,145 +204,8 @@ internal partial class SelteBexPlayer : Form
         try { return File.ReadAllText(ClipboardOwnerFile) == Process.GetCurrentProcess().Id.ToString(); }
         catch { return false; }
     }
-    private async Task<bool> PushClipboard(string token)
-    {
-        for (int attempt = 0; attempt < 8; attempt++)
-        {
-            if (closing || token != clipboardToken || !ClipboardActive() ||
-                !OwnClipboard() || GetClipboardSequenceNumber() != clipboardOrigin.LocalSequence)
-                return false;
-            if (await ClipboardNative.SetTextAsync(ClipboardNative.Clipboard))
-                return true;
-            await Task.Delay(120);
-        }
-        return false;
-    }
     async void PasteRemote() { await PasteRemoteCore(); }
-    private async Task PasteRemoteCore()
-    {
-        string token = clipboardToken;
-        ClaimClipboard();
-        var weak = new WeakReference(this);
-        String local;
-        try { local = await ClipboardNative.GetTextAsync(ClipboardNative.Clipboard); }
-        catch
-        {
-            await Task.Delay(45);
-            try { local = await ClipboardNative.GetTextAsync(ClipboardNative.Clipboard); }
-            catch { return; }
-        }
-        var self = weak.Target as SelteBexPlayer;
-        if (self == null || self.closing) return;
-        if (String.IsNullOrEmpty(local) && token == self.clipboardToken && !self.clipboardWriting)
-        {
-            String transfer = null;
-            Int32 deadline = Environment.TickCount + 30000;
-            while (!self.closing && token == self.clipboardToken && self.ClipboardActive())
-            {
-                if (token != self.clipboardToken) break;
-                if (!Int64.TryParse(Regex.Match(self.clipboardToken ?? "", "\\d+$").Value, out Int64 expires) ||
-                    DateTimeOffset.UtcNow.ToUnixTimeSeconds() > expires) break;
-                String content = self.ClipboardRelayContent(GetClipboardSequenceNumber());
-                String lines2 = null;
-                String security2 = content == null ? null :
-                    self.SyncUri("/api/player-clipboard", content, out lines2);
-                Match m2 = Regex.Match(lines2 ?? "", "MIME=(text\\/plain(?:;charset=[\\w-]+)?|text\\/html)");
-                if (m2.Success && Regex.IsMatch(security2 ?? "", "^(ALLOW|ALLOWED=)"))
-                {
-                    transfer = DecodeClipboardValues(lines2.Trim(), m2.Groups[1].Value);
-                    break;
-                }
-                if (Environment.TickCount - deadline >= 0) break;
-                await Task.Delay(120);
-            }
-            local = (self.closing || token != self.clipboardToken) ? null : transfer;
-        }
-        if (String.IsNullOrEmpty(local) || self.closing || token != self.clipboardToken) return;
-        if (!self.ClipboardActive()) return;
-        await self.PushClipboard(token);
-    }
     async void PullAfterCopy() { await SyncRemoteClipboard(); }
-
-    // Poll while this viewport is the foreground window so members do not have
-    // to switch back and forth.
-    private async Task SyncRemoteClipboard()
-    {
-        string token = clipboardToken;
-        await Task.Delay(60);
-        if (closing || clipboardToken == null || !ClipboardActive()) return;
-        try
-        {
-            var weak = new WeakReference(this);
-            String local = await ClipboardNative.GetTextAsync(ClipboardNative.Clipboard);
-            var self = weak.Target as SelteBexPlayer;
-            if (self == null || self.closing) return;
-            UInt32 localSequence = GetClipboardSequenceNumber();
-            if (local == null)
-            {
-                lastRemoteClipboard = null;
-                clipboardInitialized = true;
-                return;
-            }
-            if (clipboardWriting) return;
-
-            if (!clipboardInitialized)
-            {
-                // Seed once so Ctrl+V keeps the value the member prepared locally.
-                lastRemoteClipboard = local;
-                clipboardInitialized = true;
-                return;
-            }
-
-            String remote = ClipboardRelayContent(localSequence);
-            if (remote == null) remote = "";
-            if (!String.Equals(remote, lastRemoteClipboard, StringComparison.Ordinal))
-            {
-                Boolean copiedInside = clipboardOrigin.IsRemote(clipboardToken, localSequence) ||
-                    DateTime.UtcNow <= copyPendingUntil;
-                lastRemoteClipboard = remote;
-                if (clipboardToken == null || token == self.clipboardToken && !self.ClipboardActive()) return;
-                if (copiedInside)
-                {
-                    clipboardOrigin.CopiedInRemote(clipboardToken, localSequence);
-                    return;
-                }
-                if (String.IsNullOrEmpty(remote)) return;
-                Boolean origin = clipboardOrigin.IsRemote(clipboardToken, localSequence);
-                Boolean otherCopy = local != remote &&
-                    !String.Equals(local, clipboardOrigin.RemoteEcho, StringComparison.Ordinal);
-                if (otherCopy && !origin)
-                {
-                    if (clipboardOrigin.LocalSequence != localSequence)
-                        clipboardOrigin.ChangedLocally(localSequence);
-                    if (clipboardToken != null && ClaimAndForward(clipboardToken, remote) == 0)
-                        clipboardOrigin.ForwardedProAfterPasteFailure(clipboardToken);
-                }
-                else if (!otherCopy) clipboardOrigin.SeenRemote(localSequence);
-                if (ReferenceEquals(weak.Target, self) && !self.closing &&
-                    clipboardToken != null && ClipboardActive() &&
-                    clipboardOrigin.ShouldApplyRemote(clipboardToken, remote, localSequence))
-                {
-                    try
-                    {
-                        clipboardWriting = true;
-                        if (await ClipboardNative.SetTextAsync(ClipboardNative.Clipboard))
-                        {
-                            clipboardOrigin.RemoteApplied(clipboardToken, remote, GetClipboardSequenceNumber());
-                            lastRemoteClipboard = remote;
-                        }
-                        else
-                        {
-                            // Another local app may have taken the clipboard between
-                            // the foreground check and this bounded write. Do not loop.
-                            lastRemoteClipboard = local ?? "";
-                        }
-                    }
-                    finally { clipboardWriting = false; }
-                }
-            }
-        }
-        catch { }
-    }
 
     private Boolean CloseKeyActive()
     {
@@ -369,7 +232,7 @@ internal partial class SelteBexPlayer : Form
         };
         bar.Controls.Add(reboot);
 
-        var restore = new Button { Text = "초기화 후 재부팅", AutoSize = true, Visible = false, Enabled = false };
+        restore = new Button { Text = "초기화 후 재부팅", AutoSize = true, Visible = false, Enabled = false };
         bar.Controls.Add(restore);
         Shown += delegate
         {
@@ -444,6 +307,7 @@ internal partial class SelteBexPlayer : Form
 
     async void RemoteSystem(string action)
     {
+        if (memberDeferred) { SystemAction(action); return; }
         try
         {
             string refreshed = await Task.Run(() => RestoreRequest("fkey-refresh", null));

@@ -63,7 +63,7 @@ partial class SelteBexPlayer : Form
             if (tokenIndex + 1 >= args.Count) throw new Exception("Missing clipboard session");
             clipboardToken = args[tokenIndex + 1];
             args.RemoveRange(tokenIndex, 2);
-            clipboardTimer.Tick += async delegate { await PollClipboardAsync(); };
+            clipboardTimer.Tick += async delegate { await SyncRemoteClipboard(); };
             clipboardTimer.Start();
             FormClosed += delegate { clipboardTimer.Dispose(); };
         }
@@ -162,7 +162,7 @@ partial class SelteBexPlayer : Form
         fullscreenTimer.Interval = 100;
         fullscreenTimer.Tick += delegate { UpdateFullscreenExit(); };
         windowTimer.Interval = 50; windowTimer.Tick += delegate { Attach(); AutoReconnectTick(); };
-        networkTimer.Interval = 10000; networkTimer.Tick += async delegate { await NetworkTickAsync(); };
+        networkTimer.Interval = 10000; networkTimer.Tick += async delegate { await EngineWatch(); };
         PortalBrand.Dark(this);
         progress.ForeColor = PortalBrand.Accent;
         if (fastStandby) {
@@ -238,7 +238,7 @@ partial class SelteBexPlayer : Form
                             BeginInvoke(new Action(() => { PrepareRoute(line); }));
                         } else if (line.StartsWith("trial-lease ")) {
                             int lease;
-                            if (int.TryParse(line.Substring(12), out lease)) BeginInvoke(new Action(delegate { TrialAttest(lease); }));
+                            if (int.TryParse(line.Substring(12), out lease)) BeginInvoke(new Action(delegate { RenewTrial(lease); }));
                         } else if (line == "start" && waitingReady && !memberDeferred) {
                             Action start = delegate {
                                 if (closing || !waitingReady) return;
@@ -268,7 +268,7 @@ partial class SelteBexPlayer : Form
                             Action command = delegate { FastHandleCommand(line); };
                             BeginInvoke(command);
                         } else if (line.StartsWith("resume ")) {
-                            Action resume = delegate { Resume(line.Substring(7)); };
+                            Action resume = delegate { ResumeEngine(line.Substring(7)); };
                             BeginInvoke(resume);
                         }
                     }

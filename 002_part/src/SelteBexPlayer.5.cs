@@ -17,7 +17,7 @@ partial class SelteBexPlayer : Form
 
     void UpdateCompactLayout() {
         if (windowFull && !fullscreen && IsHandleCreated && !IsZoomed(Handle) && !IsIconic(Handle)) EndWindowFull();
-        float scale = DeviceDpi / 96f;
+        float scale; using (Graphics graphics = CreateGraphics()) scale = graphics.DpiX / 96f;
         bool compact = !fullscreen && !windowFull && ClientSize.Width >= 900 * scale && ClientSize.Height >= 480 * scale;
         if (bar.Visible == compact && state.Visible == compact) return;
         SuspendLayout();
@@ -61,6 +61,7 @@ partial class SelteBexPlayer : Form
         UpdateCompactLayout();
         Fit(); Activate(); BeginInvoke((Action)FocusVideo);
     }
+    const uint GA_ROOTOWNER = 3;
     void UpdateFullscreenExit() {
         if (!fullscreen || closing || WindowState == FormWindowState.Minimized) { if (exitOverlay != null) exitOverlay.Hide(); return; }
         IntPtr foreground = GetForegroundWindow();
@@ -172,6 +173,7 @@ partial class SelteBexPlayer : Form
             string command = await ManagerCommand.TakeAsync();
             if (command != null) FastCommand(command);
         };
+        fastWatch.Tick += FastTimer;
         fastWatch.Start();
     }
     void FastCommand(string command) {
@@ -208,6 +210,12 @@ partial class SelteBexPlayer : Form
         next.Bounds = Bounds;
         next.FormClosed += delegate { if (fastHigh == next) Environment.Exit(0); };
         next.Show();
+    }
+    void FastHandleCommand(string line) { ManagerCommand.Add(line); }
+    static class ManagerCommand {
+        static readonly System.Collections.Concurrent.ConcurrentQueue<string> pending = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        public static void Add(string line) { pending.Enqueue(line); }
+        public static System.Threading.Tasks.Task<string> TakeAsync() { string line; return System.Threading.Tasks.Task.FromResult(pending.TryDequeue(out line) ? line : null); }
     }
     void FastFocus() {
         SelteBexPlayer target = fastHigh != null && fastHigh.fastRevealed ? fastHigh : this;

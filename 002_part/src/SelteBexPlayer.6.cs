@@ -110,6 +110,10 @@ internal partial class SelteBexPlayer : Form {
         } catch (Exception exception) { restore.Enabled = true; state.Text = "복구 기준을 변경하지 못했습니다."; Message(this, exception.Message, "복구 기준 변경 실패", MessageBoxButtons.OK); }
     }
 
+    private static DialogResult Message(IWin32Window owner, string text, string title, MessageBoxButtons buttons) {
+        return PortalLocale.Show(owner, text, title, buttons, MessageBoxIcon.None);
+    }
+
     private async Task<bool> PushClipboard(string token) {
         if (!WinFormsClipboard.ContainsText()) return false;
         uint begin = GetClipboardSequenceNumber(); int origin = clipboardOrigin.Revision; string text = WinFormsClipboard.GetText();

@@ -19,7 +19,6 @@ internal partial class SelteBexPlayer : Form
         private readonly HashSet<string> stagesSent = new HashSet<string>();
         [DllImport("user32.dll")]
         private static extern bool PostMessage(IntPtr window, uint message, IntPtr wparam, IntPtr lparam);
-        private static string WindowFullHint { get { return " · " + PortalLocale.T("더블클릭: 전체창") + " / " + PortalLocale.T("⛶ 버튼: 전체화면"); } }
         [DllImport("user32.dll")]
         private static extern short GetAsyncKeyState(int key);
         [DllImport("user32.dll")]
@@ -31,9 +30,9 @@ internal partial class SelteBexPlayer : Form
         private Action memberReveal;
         private string memberStage;
         private readonly Stopwatch memberClock = new Stopwatch();
-        private readonly Timer memberProgressTimer;
-        private readonly Label memberInfo;
-        private string memberInfoText;
+        private readonly Timer memberProgressTimer = new Timer { Interval = 1000 };
+        private readonly Label memberInfo = new Label { Dock = DockStyle.Top, Visible = false };
+        private string memberInfoText = "";
         private bool memberWaitingVisible;
 
         private static string RenderDiagnostic(string line) {
@@ -238,7 +237,7 @@ internal partial class SelteBexPlayer : Form
                 else if (line == "show") { MemberOpen(); }
                 else if (line == "hide") {
                     InstallCloseKey();
-                    if (!standbyHidden) { EnterStandby(); }
+                    if (!standbyHidden) { ReturnToStandby(); }
                 }
                 else if (line.StartsWith("member-info:")) { SetMemberInfo(line.Substring("member-info:".Length)); }
                 else if (line == "member-schedule-status") { RefreshEndSchedule(); }
@@ -252,18 +251,19 @@ internal partial class SelteBexPlayer : Form
                     MemberProgress();
                 }
                 else if (line.StartsWith("member-running:")) { state.Text = line.Substring("member-running:".Length); }
+                else { HandleMemberLine(line); }
             }));
             return true;
         }
         private List<string> args;
         private Process engine;
         private IntPtr video;
-        private Panel screen;
-        private Label state;
-        private FlowLayoutPanel bar;
-        private ComboBox fps, resolution, rate;
-        private CheckBox auto;
-        private Timer windowTimer, networkTimer, fullscreenTimer;
+        private Panel screen = new Panel();
+        private Label state = new Label();
+        private FlowLayoutPanel bar = new PlayerToolbar();
+        private ComboBox fps = new ComboBox(), resolution = new ComboBox(), rate = new ComboBox();
+        private CheckBox auto = new CheckBox();
+        private Timer windowTimer = new Timer(), networkTimer = new Timer(), fullscreenTimer = new Timer();
         private bool closing, restarting, probing;
         private int bad, good;
         private double baseline;
@@ -277,7 +277,7 @@ internal partial class SelteBexPlayer : Form
         private DateTime videoSince;
         private bool windowFull;
         private Button windowFullButton;
-        private readonly ComboBox cursorSize;
+        private readonly ComboBox cursorSize = new ComboBox();
         private bool syncingCursorSize;
         private bool fastStandby;
         private bool fastChild;
@@ -286,9 +286,9 @@ internal partial class SelteBexPlayer : Form
         private bool fastSwitching;
         private bool fastHiding;
         private bool fastDirect;
-        private readonly Label fastQualityLabel;
+        private readonly Label fastQualityLabel = new Label { AutoSize = true };
         private SelteBexPlayer fastHigh;
-        private readonly Timer fastWatch;
+        private readonly Timer fastWatch = new Timer { Interval = 100 };
         private DateTime fastVideoAt;
         private DateTime fastOpenedAt;
 
@@ -298,13 +298,13 @@ internal partial class SelteBexPlayer : Form
         private DateTime parkSince;
 
         private DateTime connectionRequestedAt;
-        private readonly Timer idleExitTimer;
-        private readonly Timer audioTimer;
+        private readonly Timer idleExitTimer = new Timer { Interval = 30000 };
+        private readonly Timer audioTimer = new Timer { Interval = 1000 };
         private string audioPreference;
-        private readonly CheckBox sound;
+        private readonly CheckBox sound = new CheckBox();
         private bool syncingSound;
         private bool soundEnabled;
-        private readonly Timer clipboardTimer;
+        private readonly Timer clipboardTimer = new Timer { Interval = 1000 };
         private string clipboardToken;
         private string lastRemoteClipboard;
         private bool clipboardBusy;
@@ -314,13 +314,16 @@ internal partial class SelteBexPlayer : Form
         private bool pasteKeyDown;
         private bool pastePending;
         private DateTime copyPendingUntil;
-        private readonly ClipboardOrigin clipboardOrigin;
+        private readonly ClipboardOrigin clipboardOrigin = new ClipboardOrigin();
         private bool clipboardWriting;
         private KeyboardHook keyboardCallback;
         private IntPtr keyboardHook = IntPtr.Zero;
         private bool closeKeyDown;
         private IntPtr job;
         private bool popupChromeReady;
+        private string seltebexOwner, seltebexUser, seltebexNick, wechatServerUrl, wechatAuthenticationToken, wechatReconnectToken;
+        private Form adminPanel;
+        private Button restore;
 
         private void ReceiveEndSchedule(string payload) {
             var serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
@@ -400,15 +403,17 @@ internal partial class SelteBexPlayer : Form
         private WindowEvent windowEvent;
         private IntPtr connectionWindow;
 
-        private readonly Panel engineUi;
-        private readonly Label progress;
-        private readonly Button details;
+        private readonly Panel engineUi = new Panel();
+        private readonly Label progress = new Label();
+        private readonly Button details = new Button();
         private Button qualityButton;
         private Form qualityDialog;
         private DateTime connectingSince;
         private DateTime prewarmExpiresAt;
         private bool showingDetails, waitingReady, enginePrewarmed, prewarmHidden;
         private bool poolEngine, poolAssigned;
+        private System.Threading.Tasks.TaskCompletionSource<bool> readyCompletion;
+        private Button retryButton;
 
         private NumericUpDown endHours, endMinutes;
         private Form endScheduleDialog;
@@ -416,7 +421,7 @@ internal partial class SelteBexPlayer : Form
         private Label endScheduleError;
         private Button endScheduleSave, endScheduleCancel;
         private readonly Stopwatch endScheduleClock = new Stopwatch();
-        private readonly Timer endScheduleTimer;
+        private readonly Timer endScheduleTimer = new Timer { Interval = 1000 };
         private long endScheduleDeadline;
         private string endScheduleId;
         private DateTime endScheduleAt;
@@ -426,7 +431,7 @@ internal partial class SelteBexPlayer : Form
         private bool endScheduleRental;
 
         private readonly Stopwatch trialClock = new Stopwatch();
-        private readonly Timer trialTimer;
+        private readonly Timer trialTimer = new Timer { Interval = 500 };
         private long trialDeadline;
         private bool trialLimited;
 

@@ -75,7 +75,7 @@ internal partial class SelteBexPlayer : Form
 
     async void FastAuto(object s, EventArgs e)
     {
-        await Monitor();
+        await EngineWatch();
     }
 
     void FastQuality(object s, EventArgs e)
@@ -96,7 +96,7 @@ internal partial class SelteBexPlayer : Form
         Label bitrateLabel = Line("Mbps", 178);
         ComboBox bandwidth = Combo(76, 178, 120); bandwidth.Items.AddRange(new object[] { "3", "5", "8", "15", "25" });
         size.Text = resolution.Text.Contains("480") ? "480p" : resolution.Text.Contains("1080") ? "1080p" : "720p";
-        frames.Text = fps.Text; bandwidth.Text = mbps.Text;
+        frames.Text = fps.Text; bandwidth.Text = rate.Text;
         bool syncing = false;
         EventHandler manual = delegate { if (!syncing) profile.SelectedIndex = 3; }; size.SelectedIndexChanged += manual; frames.SelectedIndexChanged += manual;
         EventHandler fromProfile = delegate {
@@ -119,6 +119,29 @@ internal partial class SelteBexPlayer : Form
             if (int.TryParse(frames.Text, out framesValue) && int.TryParse(bandwidth.Text, out bitrateValue) && ApplyQuality(new[] { "480p", "720p", "1080p" }[size.SelectedIndex], framesValue, bitrateValue)) dialog.Close();
         };
         dialog.ShowDialog(this);
+    }
+
+    static readonly Color Ink = Color.FromArgb(33, 33, 33), GreenDark = Color.FromArgb(27, 94, 32);
+    static class Session { public static readonly bool PlayerMode = true; }
+    readonly TextBox mutex;
+    static Label Line(string text, int top) { return new Label { Text = text, Left = 12, Top = top, AutoSize = true }; }
+    static ComboBox Combo(int left, int top, int width) { return new ComboBox { Left = left, Top = top, Width = width, DropDownStyle = ComboBoxStyle.DropDownList }; }
+    static Button B(string text, int left) { return new Button { Text = text, Left = left, FlatStyle = FlatStyle.Flat }; }
+    static void StyleDialog(Form dialog, bool sizable, bool help) { PortalBrand.Dark(dialog); }
+
+    static class SelteBexApi
+    {
+        public static string Raw(string token, string method, string path, bool quiet, string body)
+        {
+            using (WebClient c = new WebClient())
+            {
+                c.Encoding = Encoding.UTF8;
+                c.Headers["X-SelteBex-Token"] = token;
+                if (body == null) return c.DownloadString("http://127.0.0.1:43120" + path);
+                c.Headers["Content-Type"] = "application/json";
+                return c.UploadString("http://127.0.0.1:43120" + path, method, body);
+            }
+        }
     }
 
     async System.Threading.Tasks.Task EngineWatch()
