@@ -17,8 +17,11 @@ $(ENGINE): stubs/engine/engine.c player
 out/server/SelteBexServer.exe: stubs/server/SelteBexServer.cs
 	mkdir -p out/server && mcs -out:$@ $< -r:System.Web.Extensions
 
-out/workshop/SelteBex-Workshop.exe: stubs/workshop/workshop.c
+out/workshop/SelteBex-Workshop: stubs/workshop/workshop.c
 	mkdir -p out/workshop && gcc -O2 -o $@ $<
+
+out/workshop/SelteBex-Workshop.exe: stubs/workshop/Starter.cs out/workshop/SelteBex-Workshop
+	mcs -out:$@ $<
 
 out/payload.zip: player $(ENGINE) out/workshop/SelteBex-Workshop.exe
 	rm -f $@ && cd out/player && zip -qr ../payload.zip . -x '*.pdb' && cd ../workshop && zip -q ../payload.zip *
