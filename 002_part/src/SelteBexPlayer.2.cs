@@ -324,7 +324,7 @@ internal partial class SelteBexPlayer : Form
             {
                 if (restoreStatus != "baseline")
                     throw new Exception("remote system request was not accepted");
-                if (MessageBox.Show(this, "이 PC의 설치 구성이 변경되었습니다. 계속 진행할까요?", "구성 변경 확인", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
+                if (PortalLocale.Show(this, "이 PC의 설치 구성이 변경되었습니다. 계속 진행할까요?", "구성 변경 확인", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
                 line = await Task.Run(() => RestoreRequest(action,
                     Regex.Match(line, "\"baseline\"\\s*:\\s*\"([^\"]+)\"").Groups[1].Value));
                 if (!Regex.IsMatch(line, "requested|restored")) throw new Exception("remote system request was not accepted");
