@@ -97,7 +97,7 @@ partial class SelteBexPlayer : Form
         if (hint >= 0) Text = Text.Substring(0, hint);
         memberInfo.Visible = !fullscreen && memberInfoText.Length > 0;
     }
-    void FollowFull(Control full) { bar.ControlAdded += delegate(object sender, ControlEventArgs arguments) { if (!full.IsDisposed) bar.Controls.SetChildIndex(full, bar.Controls.Count - 1); }; }
+    void FollowFull(Control full) { bar.ControlAdded += delegate(object sender, ControlEventArgs arguments) { if (bar.Controls.Contains(full)) bar.Controls.SetChildIndex(full, bar.Controls.Count - 1); }; }
     public static int Lower(int current) { return current > 30 ? 30 : current > 12 ? 12 : 6; }
     static string CursorSizeFile { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SelteBex", "cursor-size.txt"); } }
     static int CursorSizeIndex() {
