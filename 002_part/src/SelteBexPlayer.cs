@@ -81,6 +81,7 @@ internal partial class SelteBexPlayer : Form
             Match enetEvent = Regex.Match(line, @"SELTEBEX_ENET(?:_TIMEOUT|_QOS|_PING|_ACK|_SENDERROR)?(?: [A-Za-z]+=[0-9]+)+");
             Match startup = Regex.Match(line, @"SELTEBEX_STARTUP (host-seek|host-found|session-create|session-ready)");
             if (startup.Success) { sanitized = "startup-" + startup.Groups[1].Value; Stage(startup.Groups[1].Value); }
+            else if (line.StartsWith("SELTEBEX_AUTO_RECONNECT")) { sanitized = line; }
             else if (enetEvent.Success) { sanitized = enetEvent.Value; if (line.Contains("SELTEBEX_ENET_QOS")) { Stage("control-connected"); } }
             else if (line.Contains("SELTEBEX_ENGINE_PREPARED")) { sanitized = "engine-prepared"; Console.WriteLine("SELTEBEX_ENGINE_PREPARED"); }
             else if (line.Contains("Received first video packet")) { sanitized = "video-first"; }
