@@ -95,6 +95,8 @@ public class PlayerJobTests
             X.Click("창 모드 ×");
             Eventually(() => X.Window("quavito · 127\\.0\\.0\\.1").Value.Contains("1312x813"), "window mode again");
             Assert.True(X.Viewable(X.Window("설정 적용").Groups[1].Value));
+            X.Run("xdotool", "windowsize " + X.Window("quavito · 127\\.0\\.0\\.1").Groups[1].Value + " 800 400");
+            Eventually(() => !X.Viewable(X.Window("설정 적용").Groups[1].Value), "compact layout hides the toolbar");
         }
     }
 
@@ -130,13 +132,18 @@ public class PlayerJobTests
     }
 
     [Fact]
-    public void Job07_CtrlCInVideoPullsRemoteClipboard()
+    public void Job07_ClipboardPullsRemoteCopyAndPushesLocalCopy()
     {
         string token = Token();
         using (var service = new Service(token))
         using (var p = new Player(S + " --seltebex-clipboard-token " + token))
         {
             Ready(p);
+            bool copied = false;
+            var local = new Thread(() => { System.Windows.Forms.Clipboard.SetText("로컬"); var t = new System.Windows.Forms.Timer { Interval = 100 }; t.Tick += delegate { if (copied) System.Windows.Forms.Application.ExitThread(); }; t.Start(); System.Windows.Forms.Application.Run(); });
+            local.SetApartmentState(ApartmentState.STA); local.Start();
+            try { service.WaitFor("^clipboard set " + token.Substring(0, 8) + " 2 chars$", 10000); }
+            finally { copied = true; local.Join(); }
             using (var c = new WebClient())
             {
                 c.Headers["Authorization"] = "Bearer " + token; c.Headers["Content-Type"] = "application/json";
