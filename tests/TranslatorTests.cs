@@ -2,10 +2,8 @@ extern alias player;
 extern alias setup;
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Reflection;
 using Xunit;
 
@@ -51,7 +49,7 @@ public class TranslatorTests
     [Fact]
     public void PlayerUsesTheLanguageFileBesideIt()
     {
-        string from = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../out/player"));
+        string from = Proc.Root + "/out/player";
         string dir = Path.Combine(Path.GetTempPath(), "lang-" + Guid.NewGuid().ToString("N"));
         foreach (var f in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
         {
@@ -59,26 +57,7 @@ public class TranslatorTests
             Directory.CreateDirectory(Path.GetDirectoryName(to)); File.Copy(f, to);
         }
         File.WriteAllText(Path.Combine(dir, "seltebex-language.txt"), "en");
-        var start = new ProcessStartInfo("mono", "SelteBexPlayer.exe stream") { WorkingDirectory = dir, UseShellExecute = false };
-        start.EnvironmentVariables["MONO_CONFIG"] = Path.GetFullPath(from + "/../../stubs/win32/config");
-        start.EnvironmentVariables["LD_LIBRARY_PATH"] = Path.GetFullPath(from + "/../lib");
-        var player = Process.Start(start);
-        try
-        {
-            string[] titles = { };
-            for (int i = 0; i < 100 && titles.Length == 0; i++)
-            {
-                Thread.Sleep(200);
-                titles = Xdo("search --name \"^quavito PC\"").Split('\n').Where(w => w != "").Select(w => Xdo("getwindowname " + w).Trim()).ToArray();
-            }
-            Assert.Equal(new[] { "quavito PC connection" }, titles);
-        }
-        finally { player.Kill(); player.WaitForExit(); Directory.Delete(dir, true); }
-    }
-
-    static string Xdo(string args)
-    {
-        using (var p = Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true }))
-            return p.StandardOutput.ReadToEnd();
+        try { using (new Player("stream", dir)) X.WaitWindow("quavito PC connection"); }
+        finally { Directory.Delete(dir, true); }
     }
 }
