@@ -39,7 +39,7 @@ public class SetupTests : IDisposable
     List<Process> Installed() => Process.GetProcesses().Where(p => { try { return p.MainModule.FileName.StartsWith(Root + "/"); } catch { return false; } }).ToList();
 
     const string Done = "quavito 작업장|설치가 완료되었습니다. 새 버전을 실행합니다.";
-    static string Out(string part) => Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../out", part));
+    static string Out(string part) => Path.Combine(Proc.Root, "out", part);
     static IEnumerable<string> Files(string dir) => Directory.GetFiles(dir, "*", SearchOption.AllDirectories).Select(f => f.Substring(dir.Length + 1));
     string Shortcut(string name) { var f = Path.Combine(Desk, name + ".url"); return File.Exists(f) ? File.ReadAllText(f) : null; }
     List<Process> Started() { for (int i = 0; i < 100 && Installed().Count == 0; i++) Thread.Sleep(100); return Installed(); }
