@@ -60,7 +60,7 @@ class Proc : IDisposable
     }
     public virtual void Dispose()
     {
-        try { foreach (int c in Children(P.Id).ToList()) Process.GetProcessById(c).Kill(); } catch { }
+        foreach (int c in Children(P.Id).ToList()) try { Process.GetProcessById(c).Kill(); } catch { }
         try { if (!P.HasExited) { P.Kill(); P.WaitForExit(3000); } } catch { }
     }
 }

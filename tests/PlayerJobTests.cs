@@ -139,11 +139,13 @@ public class PlayerJobTests
         using (var p = new Player(S + " --seltebex-clipboard-token " + token))
         {
             Ready(p);
-            bool copied = false;
-            var local = new Thread(() => { System.Windows.Forms.Clipboard.SetText("로컬"); var t = new System.Windows.Forms.Timer { Interval = 100 }; t.Tick += delegate { if (copied) System.Windows.Forms.Application.ExitThread(); }; t.Start(); System.Windows.Forms.Application.Run(); });
+            // this thread owns the X clipboard until the test ends its loop through the owner control
+            var owner = new System.Windows.Forms.Control(); var owned = new ManualResetEvent(false);
+            var local = new Thread(() => { owner.CreateControl(); System.Windows.Forms.Clipboard.SetText("로컬"); owned.Set(); System.Windows.Forms.Application.Run(); }) { IsBackground = true };
             local.SetApartmentState(ApartmentState.STA); local.Start();
+            Assert.True(owned.WaitOne(10000));
             try { service.WaitFor("^clipboard set " + token.Substring(0, 8) + " 2 chars$", 10000); }
-            finally { copied = true; local.Join(); }
+            finally { owner.BeginInvoke(new Action(System.Windows.Forms.Application.ExitThread)); local.Join(5000); }
             using (var c = new WebClient())
             {
                 c.Headers["Authorization"] = "Bearer " + token; c.Headers["Content-Type"] = "application/json";

@@ -27,7 +27,7 @@ public class SetupTests : IDisposable
 
     public void Dispose()
     {
-        foreach (var p in Installed()) { p.Kill(); p.WaitForExit(); }
+        foreach (var p in Installed()) { p.Kill(); p.WaitForExit(5000); }
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", saved[0]);
         Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", saved[1]);
         Run("chattr", "-R -i " + home);
@@ -145,7 +145,7 @@ public class SetupTests : IDisposable
                 Application.Run(form);
             }
             catch (Exception e) { error = e; }
-        });
+        }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA); thread.Start();
         Assert.True(thread.Join(60000));
         Assert.Null(error);
