@@ -287,6 +287,7 @@ partial class SelteBexPlayer : Form
             return "PC 연결 준비에 실패했습니다. 창을 닫고 다시 연결해 주세요.";
         }
     }
+    static string OwnerAudioFile(string account) { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "server", "seltebex-data", "gpu-audio-" + account + ".txt"); }
     bool PrepareOwner(string command) {
         if (!poolEngine || poolAssigned || !waitingReady || memberDeferred || trialLimited || command.Length > 8192) return false;
         try {
@@ -300,7 +301,7 @@ partial class SelteBexPlayer : Form
             args[1] = route;
             clipboardToken = token;
             ResetClipboardSync();
-            audioPreference = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "server", "seltebex-data", "gpu-audio-" + account + ".txt");
+            audioPreference = OwnerAudioFile(account);
             Text = "SelteBex - " + route;
             poolAssigned = true;
             if (prewarmHidden) {

@@ -27,7 +27,7 @@ void ActivateStandby(){
  if(Interlocked.CompareExchange(ref standbyEnding,0,0)!=0)return;
  standbyActivated=true;standbyHidden=false;windowTimer.Interval=50;clipboardTimer.Start();networkTimer.Start();audioTimer.Start();SyncAudio();Opacity=1;RaisePopup();InstallCloseKey();FocusVideo();
 }
-void StandbySetOwner(string owner){if(!System.Text.RegularExpressions.Regex.IsMatch(owner,"^\\d{9}$"))return;audioPreference=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"server","seltebex-data","gpu-audio-"+owner+".txt");SyncAudio();}
+void StandbySetOwner(string owner){if(!System.Text.RegularExpressions.Regex.IsMatch(owner,"^\\d{9}$"))return;audioPreference=OwnerAudioFile(owner);SyncAudio();}
 bool ReturnToStandby(){
  if(!WorkshopStandbyAllowed()&&(Environment.GetEnvironmentVariable("SELTEBEX_STANDBY_RETURN")!="1"||memberDeferred||trialLimited))return false;
  if(standbyEvent==null||!standbyActivated||standbyHidden||closing||parking||parked||video==IntPtr.Zero||!IsWindow(video)||engine==null||engine.HasExited)return false;
