@@ -30,11 +30,9 @@ public class SetupTests : IDisposable
         foreach (var p in Installed()) { p.Kill(); p.WaitForExit(5000); }
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", saved[0]);
         Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", saved[1]);
-        Run("chattr", "-R -i " + home);
+        X.Run("chattr", "-R -i " + home);
         Directory.Delete(home, true);
     }
-
-    static void Run(string file, string args) { using (var p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false })) p.WaitForExit(); }
 
     List<Process> Installed() => Process.GetProcesses().Where(p => { try { return p.MainModule.FileName.StartsWith(Root + "/"); } catch { return false; } }).ToList();
 
@@ -72,7 +70,7 @@ public class SetupTests : IDisposable
         // a second program running from the install folder
         string helper = Path.Combine(Root, "helper");
         File.Copy("/bin/sleep", helper);
-        Run("chmod", "+x " + helper);
+        X.Run("chmod", "+x " + helper);
         var other = Process.Start(helper, "600");
         File.Delete(Path.Combine(Root, "SelteBexPlayer.exe"));
         string ask = "quavito 작업장|실행 중인 ‘quavito 작업장’을 종료하고 설치할까요?\n원격 화면을 보고 있었다면 잠시 끊기며, 설치 후 다시 열면 됩니다.";
@@ -99,7 +97,7 @@ public class SetupTests : IDisposable
         // root writes through chmod, so the folder is also made immutable
         string locked = Path.Combine(home, "locked");
         Directory.CreateDirectory(locked);
-        Run("chmod", "555 " + locked); Run("chattr", "+i " + locked);
+        X.Run("chmod", "555 " + locked); X.Run("chattr", "+i " + locked);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", locked);
         var denied = Install(0, true);
         Assert.Equal(new[] { "quavito 작업장|설치 파일을 저장하지 못했습니다. 보안 프로그램이 막았을 수 있으니 담당자에게 문의해 주세요." }, denied.Said);
