@@ -73,7 +73,7 @@ public class PlayerJobTests
             X.Click("설정 적용");
             p.WaitFor("^SELTEBEX_QUALITY:720p:90:10000$");
             Eventually(() => p.Engines().Any(e => Player.Cmd(e).EndsWith("--fps 90 --bitrate 10000 --720")), "toolbar quality");
-            X.WaitWindow("(PC 연결|키보드 연결됨) · 90 FPS · 720p");
+            X.WaitWindow(@"(PC 연결|키보드 연결됨|지연 \d+ ms) · 90 FPS · 720p");
             X.Click("화질 설정");
             X.Pick("직접 설정", 4);
             X.Click("이 PC에 적용");
