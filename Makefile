@@ -29,9 +29,9 @@ out/payload.zip: player $(ENGINE) out/workshop/SelteBex-Workshop.exe
 setup: out/payload.zip
 	dotnet build 003_part/MemberSetup.csproj -v q -nologo
 
-# a test that hangs for 5 minutes aborts the run and is named, instead of holding CI
+# a failing test prints its message; a test that hangs for 5 minutes aborts the run and is named, instead of holding CI
 test: all
-	xvfb-run -a -s "-screen 0 1600x1000x24" dotnet test tests/SelteBex.Tests.csproj -v q -nologo \
+	xvfb-run -a -s "-screen 0 1600x1000x24" dotnet test tests/SelteBex.Tests.csproj -v q -nologo --logger "console;verbosity=minimal" \
 	  --blame-hang-timeout 5m --blame-hang-dump-type none
 
 .PHONY: all player setup test
