@@ -16,6 +16,14 @@ public class PlayerJobTests
     static string Token() { return Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N").Substring(0, 16); }
     static string Read(string f) { try { return File.ReadAllText(f).Trim(); } catch { return null; } }
     static void Ready(Player p) { p.WaitFor("^SELTEBEX_STAGE:control-connected$"); X.WaitWindow(Status); }
+    // The player's own files without its engine, in a folder the caller deletes.
+    static string PlayerCopy()
+    {
+        string copy = Path.Combine(Path.GetTempPath(), "sbp-copy-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(copy);
+        foreach (var f in Directory.GetFiles(Proc.Root + "/out/player")) File.Copy(f, Path.Combine(copy, Path.GetFileName(f)));
+        return copy;
+    }
     static void Eventually(Func<bool> f, string what, int ms = 8000) { Assert.True(Proc.Until(f, ms), what); }
 
     [Fact]
@@ -42,9 +50,7 @@ public class PlayerJobTests
             new[] { S + " --seltebex-trial-ms 5000", "무료 이용 허가가 올바르지 않습니다." },
             new[] { S + " --seltebex-member-deferred", "계정 연결 정보가 필요합니다." } })
             Assert.Equal(c[1], Assert.ThrowsAny<Exception>(() => new player::SelteBexPlayer(c[0].Split(' '))).Message);
-        string copy = Path.Combine(Path.GetTempPath(), "sbp-noengine-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(copy);
-        foreach (var f in Directory.GetFiles(Proc.Root + "/out/player")) File.Copy(f, Path.Combine(copy, Path.GetFileName(f)));
+        string copy = PlayerCopy();
         try
         {
             using (var p = new Player(S + " --seltebex-reusable --seltebex-wait-ready", copy))
@@ -264,6 +270,25 @@ public class PlayerJobTests
             p.WaitFor("^SELTEBEX_WINDOW_READY$");
             p.WaitFor("^SELTEBEX_STAGE:app-launch-request$");
         }
+    }
+
+    // Job 13 is not run (Mono shares no named events), but the standby engine's stderr lines reach the player.
+    [Fact]
+    public void Job13_StandbyEngineFirstFrameTimeIsReported()
+    {
+        string copy = PlayerCopy();
+        try
+        {
+            foreach (var e in new[] { "moonlight/Moonlight.exe", "moonlight-reuse/Moonlight.exe", "moonlight-reuse/Moonlight-Standby.exe" })
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(copy + "/runtime/gpu/" + e));
+                File.WriteAllText(copy + "/runtime/gpu/" + e, "#!/bin/sh\necho 'SELTEBEX_STANDBY_FIRST_FRAME ms=1234' >&2\nsleep 30\n");
+            }
+            X.Run("chmod", "-R +x " + copy + "/runtime");
+            using (var p = new Player(S + " --seltebex-reusable --seltebex-wait-ready", copy, "SELTEBEX_ENGINE_PREWARM=1", "SELTEBEX_PLAYER_STANDBY=1"))
+                Assert.Equal("SELTEBEX_STANDBY_ACTIVE:1234", p.WaitFor("^SELTEBEX_STANDBY_ACTIVE:"));
+        }
+        finally { Directory.Delete(copy, true); }
     }
 
     [Fact]

@@ -12,7 +12,7 @@ void StandbyEngineLine(string line){
  if(line.IndexOf("Connection terminated",StringComparison.OrdinalIgnoreCase)>=0){EndHiddenStandby();return;}
  if(line.Contains("SELTEBEX_STANDBY_READY sent=0")||line.Contains("SELTEBEX_STANDBY_REPAUSED sent=0"))Console.WriteLine("SELTEBEX_STANDBY_READY");
  else if(line.Contains("SELTEBEX_STANDBY_UNSUPPORTED")){Console.WriteLine("SELTEBEX_STANDBY_UNSUPPORTED");if(standbyHidden&&!standbyActivated){try{BeginInvoke(new Action(delegate{hardClose=true;Close();}));}catch{}}}
- else{int p=line.IndexOf("SELTEBEX_STANDBY_FIRST_FRAME ms=");if(p>=0){int ms;if(Int32.TryParse(new string(line.Substring(p+33).TakeWhile(char.IsDigit).ToArray()),out ms))Console.WriteLine("SELTEBEX_STANDBY_ACTIVE:"+ms);}}
+ else{int p=line.IndexOf("SELTEBEX_STANDBY_FIRST_FRAME ms=");if(p>=0){int ms;if(Int32.TryParse(new string(line.Substring(p+32).TakeWhile(char.IsDigit).ToArray()),out ms))Console.WriteLine("SELTEBEX_STANDBY_ACTIVE:"+ms);}}
 }
 void EndHiddenStandby(){if(!standbyHidden||standbyActivated||closing||Interlocked.Exchange(ref standbyEnding,1)!=0)return;Console.WriteLine("SELTEBEX_STANDBY_ENDED");try{BeginInvoke(new Action(delegate{if(!closing){hardClose=true;Close();}}));}catch{}}
 bool StandbyCommand(string line){
