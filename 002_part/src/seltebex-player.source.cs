@@ -101,8 +101,8 @@ internal partial class SelteBexPlayer : Form
         EventHandler manual = delegate { if (!syncing) profile.SelectedIndex = 3; }; size.SelectedIndexChanged += manual; frames.SelectedIndexChanged += manual;
         EventHandler fromProfile = delegate {
             int value = profile.SelectedIndex; if (value < 0 || value >= 3) return;
-            syncing = true; size.SelectedIndex = 2 - value; frames.SelectedItem = new[] { "60", "24", "12" }[value];
-            bandwidth.SelectedItem = new[] { "15", "5", "3" }[value]; syncing = false;
+            syncing = true; size.SelectedIndex = value; frames.SelectedItem = new[] { "12", "24", "60" }[value];
+            bandwidth.SelectedItem = new[] { "3", "5", "15" }[value]; syncing = false;
         };
         profile.SelectedIndexChanged += fromProfile;
         if (!Session.PlayerMode)
