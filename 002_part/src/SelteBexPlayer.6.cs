@@ -82,13 +82,14 @@ internal partial class SelteBexPlayer : Form {
         }
     }
 
+    private readonly ToolTip restoreTip = new ToolTip();
     private async void FetchRestoreState(object s, EventArgs e) {
         if (memberDeferred) return;
         try {
             string result = await Task.Run(() => RestoreRequest("status", null));
             restore.Visible = true;
             restore.Enabled = Regex.IsMatch(result, "\"canReset\"\\s*:\\s*true");
-            new ToolTip().SetToolTip(restore, PortalLocale.T(restore.Enabled ? "저장된 기준으로 복구합니다." : "복구 구성요소가 준비되지 않았습니다."));
+            restoreTip.SetToolTip(restore, PortalLocale.T(restore.Enabled ? "저장된 기준으로 복구합니다." : "복구 구성요소가 준비되지 않았습니다."));
         } catch { restore.Visible = false; }
     }
 

@@ -119,6 +119,7 @@ internal partial class SelteBexPlayer : Form
             if (int.TryParse(frames.Text, out framesValue) && int.TryParse(bandwidth.Text, out bitrateValue) && ApplyQuality(new[] { "480p", "720p", "1080p" }[size.SelectedIndex], framesValue, bitrateValue)) dialog.Close();
         };
         dialog.ShowDialog(this);
+        dialog.Dispose();
     }
 
     static readonly Color Ink = Color.FromArgb(33, 33, 33), GreenDark = Color.FromArgb(27, 94, 32);
