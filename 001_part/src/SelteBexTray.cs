@@ -215,7 +215,9 @@ internal static class PortalLocale
         choice.SelectedIndexChanged += delegate { Set(Codes[choice.SelectedIndex]); };
         form.Controls.Add(new Label { Text = "Language", AutoSize = true, Left = 25, Top = original + 10, Anchor = AnchorStyles.Bottom | AnchorStyles.Left }); form.Controls.Add(choice);
     }
-    public static void Set(string code) { if (!Codes.Contains(code)) return; current = code; try { File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "seltebex-language.txt"), code, Encoding.UTF8); } catch { }
+    public static void Set(string code) { if (!Codes.Contains(code)) return; current = code; try { File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "seltebex-language.txt"), code, Encoding.UTF8); }
+        // A program folder that can't be written falls back to the shared data folder, which Read tries second.
+        catch { try { string shared = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "SelteBex"); Directory.CreateDirectory(shared); File.WriteAllText(Path.Combine(shared, "seltebex-language.txt"), code, Encoding.UTF8); } catch { } }
         // The copy lets Translate run while the set may change. Disposed controls are skipped
         // because setting their text would throw.
         foreach (Control c in attached.ToArray()) if (!c.IsDisposed) Translate(c); }

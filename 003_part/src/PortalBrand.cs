@@ -172,7 +172,9 @@ static class PortalLocale
     {
         if (!Codes.Contains(code)) return;
         current = code;
-        try { File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "seltebex-language.txt"), code, Encoding.UTF8); } catch { }
+        try { File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "seltebex-language.txt"), code, Encoding.UTF8); }
+        catch { try { string shared = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "SelteBex");
+            Directory.CreateDirectory(shared); File.WriteAllText(Path.Combine(shared, "seltebex-language.txt"), code, Encoding.UTF8); } catch { } }
         foreach (Control c in attached.ToArray()) if (!c.IsDisposed) Translate(c);
     }
 
