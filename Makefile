@@ -6,7 +6,7 @@ LIBS = out/lib/libuser32.so out/lib/libkernel32.so out/lib/libdwmapi.so out/lib/
 all: player $(LIBS) $(ENGINE) out/server/SelteBexServer.exe setup
 
 player:
-	dotnet build 002_part/SelteBexPlayer.csproj -v q -nologo
+	dotnet build SelteBexPlayer/SelteBexPlayer.csproj -v q -nologo
 
 out/lib/lib%.so: stubs/win32/%.c
 	mkdir -p out/lib && gcc -shared -fPIC -O2 -o $@ $< $(X)
@@ -27,7 +27,7 @@ out/payload.zip: player $(ENGINE) out/workshop/SelteBex-Workshop.exe
 	rm -f $@ && cd out/player && zip -qr ../payload.zip . -x '*.pdb' && cd ../workshop && zip -q ../payload.zip *
 
 setup: out/payload.zip
-	dotnet build 003_part/MemberSetup.csproj -v q -nologo
+	dotnet build MemberSetup/MemberSetup.csproj -v q -nologo
 
 # a failing test prints its message; a test that hangs for 5 minutes aborts the run and is named, instead of holding CI
 test: all
