@@ -104,14 +104,14 @@ void UpdateOptions(){ if(fastStandby&&!fastDirect)return;configurationChanged=tr
             job=CreateJobObject(IntPtr.Zero,null); var info=new ExtendedLimits(); info.Basic.Flags=0x2000; int length=Marshal.SizeOf(info); IntPtr limits=Marshal.AllocHGlobal(length);
             try { Marshal.StructureToPtr(info,limits,false); if(job==IntPtr.Zero||!SetInformationJobObject(job,9,limits,(uint)length)) throw new Exception("연결 프로세스 관리 초기화 실패"); } finally { Marshal.FreeHGlobal(limits); }
         }
-        string runtime=AppDomain.CurrentDomain.BaseDirectory,executable=Path.Combine(runtime,"runtime","gpu","moonlight","Moonlight.exe"); if(!File.Exists(executable)) throw new Exception("PC 영상 엔진 파일이 없습니다.");
+        string baseDirectory=AppDomain.CurrentDomain.BaseDirectory,executable=Path.Combine(baseDirectory,"runtime","gpu","moonlight","Moonlight.exe"); if(!File.Exists(executable)) throw new Exception("PC 영상 엔진 파일이 없습니다.");
         if (reusable) {
-            executable = Path.Combine(runtime, "runtime", "gpu", "moonlight-reuse", "Moonlight.exe");
+            executable = Path.Combine(baseDirectory, "runtime", "gpu", "moonlight-reuse", "Moonlight.exe");
             if(!File.Exists(executable)) throw new Exception("재접속 영상 엔진이 없습니다.");
         }
         video=connectionWindow=IntPtr.Zero;showingDetails=false;engineUi.Visible=false;progress.Text="quavito PC에 연결 중…";progress.Visible=true;progress.BringToFront();reportedVideo=false;connectionRequestedAt=connectingSince=DateTime.UtcNow;
         string profileDirectory=Environment.GetEnvironmentVariable("SELTEBEX_PLAYER_PROFILE");
-        if(String.IsNullOrEmpty(profileDirectory)||!Directory.Exists(profileDirectory)||!File.Exists(Path.Combine(profileDirectory,"portable.dat")))profileDirectory=runtime;
+        if(String.IsNullOrEmpty(profileDirectory)||!Directory.Exists(profileDirectory)||!File.Exists(Path.Combine(profileDirectory,"portable.dat")))profileDirectory=baseDirectory;
         var start=new ProcessStartInfo(executable,String.Join(" ",args.Select(x=>"\""+x.Replace("\"","")+"\""))){WorkingDirectory=profileDirectory,UseShellExecute=false,CreateNoWindow=true,WindowStyle=ProcessWindowStyle.Hidden};
         if (reusable) start.EnvironmentVariables["SELTEBEX_REUSE_FILE"] = reuseFile;
         start.EnvironmentVariables["SELTEBEX_LOCAL_CURSOR"]=Environment.GetEnvironmentVariable("SELTEBEX_LOCAL_CURSOR")=="0"?"0":"1";
@@ -120,8 +120,8 @@ void UpdateOptions(){ if(fastStandby&&!fastDirect)return;configurationChanged=tr
         start.RedirectStandardError=true;
         PrepareStandby(start);
         try {
-            string guardedLink=Path.Combine(runtime,"control-qos-test.txt");
-            if(File.Exists(guardedLink)&&File.ReadAllText(guardedLink).Trim()=="qwave-off") start.EnvironmentVariables["SELTEBEX_TEST_NO_QWAVE"]="1";
+            string qosTestFile=Path.Combine(baseDirectory,"control-qos-test.txt");
+            if(File.Exists(qosTestFile)&&File.ReadAllText(qosTestFile).Trim()=="qwave-off") start.EnvironmentVariables["SELTEBEX_TEST_NO_QWAVE"]="1";
         } catch {}
         if(!prepareOnly)ResetStages();
         engine=Process.Start(start);

@@ -16,7 +16,7 @@ internal partial class SelteBexPlayer : Form
         try
         {
             string r = await System.Threading.Tasks.Task.Run(() =>
-                SelteBexApi.Raw(mutex.Text.Trim(), "GET", "/api/restore/status", false, null));
+                SelteBexApi.Raw(adminToken.Text.Trim(), "GET", "/api/restore/status", false, null));
             System.Text.RegularExpressions.Match hash = System.Text.RegularExpressions.Regex.Match(r, "\"baselineId\"\\s*:\\s*\"([a-f0-9]{64})\"");
             System.Text.RegularExpressions.Match createdMatch = System.Text.RegularExpressions.Regex.Match(r, "\"baselineCreatedUtc\"\\s*:\\s*\"([^\"]+)\"");
             string createdText = createdMatch.Groups[1].Value;
@@ -30,7 +30,7 @@ internal partial class SelteBexPlayer : Form
                 PortalLocale.T("복구 기준: ") + created + "\n" + PortalLocale.T("저장된 기준으로 초기화 후 재부팅할까요? C 드라이브의 이후 변경 내용은 삭제됩니다."), PortalLocale.T("관리자 복구"),
                 MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2);
             if (confirmed != DialogResult.Yes) return;
-            await System.Threading.Tasks.Task.Run(() => SelteBexApi.Raw(mutex.Text.Trim(), "POST", "/api/restore/reset", false,
+            await System.Threading.Tasks.Task.Run(() => SelteBexApi.Raw(adminToken.Text.Trim(), "POST", "/api/restore/reset", false,
                 "{\"hash\":\"" + hash.Groups[1].Value + "\",\"confirmed\":true}"));
             state.Text = PortalLocale.T("복구 작업과 재부팅을 예약했습니다.");
         }
@@ -44,8 +44,8 @@ internal partial class SelteBexPlayer : Form
         if (memberDeferred) { Console.WriteLine("SELTEBEX_SYSTEM:" + action); return; }
         try
         {
-            string removeToken = clipboardToken;
-            if (string.IsNullOrEmpty(removeToken)) throw new Exception("PC에 다시 연결한 뒤 사용해 주세요.");
+            string playerToken = clipboardToken;
+            if (string.IsNullOrEmpty(playerToken)) throw new Exception("PC에 다시 연결한 뒤 사용해 주세요.");
             await System.Threading.Tasks.Task.Run(delegate
             {
                 using (WebClient c = new WebClient())
@@ -55,7 +55,7 @@ internal partial class SelteBexPlayer : Form
                     System.Text.RegularExpressions.Match m = System.Text.RegularExpressions.Regex.Match(session, "\"token\"\\s*:\\s*\"([^\"]+)\"");
                     if (!m.Success) throw new Exception("관리자 인증을 확인해 주세요.");
                     c.Headers["X-SelteBex-Token"] = m.Groups[1].Value; c.Headers["Content-Type"] = "application/json";
-                    c.UploadString("http://127.0.0.1:43120/api/player-system", "{\"token\":\"" + removeToken + "\",\"action\":\"" + action + "\"}");
+                    c.UploadString("http://127.0.0.1:43120/api/player-system", "{\"token\":\"" + playerToken + "\",\"action\":\"" + action + "\"}");
                 }
             });
             state.Text = "원격 PC에 명령을 보냈습니다.";
@@ -111,7 +111,7 @@ internal partial class SelteBexPlayer : Form
         }
         dialog.Owner = this;
         StyleDialog(dialog, false, false);
-        Button cancel = B("Cancel", 238), apply = B("Apply", 310);
+        Button cancel = FlatButton("Cancel", 238), apply = FlatButton("Apply", 310);
         cancel.BackColor = Color.White; cancel.ForeColor = SelteBexPlayer.Ink; cancel.FlatAppearance.BorderColor = SelteBexPlayer.GreenDark; cancel.FlatAppearance.BorderSize = 1; apply.Tag = "toolbarBlue";
         dialog.Controls.AddRange(new Control[] { cancel, apply });
         cancel.Click += delegate { dialog.Close(); }; apply.Click += delegate {
@@ -124,10 +124,10 @@ internal partial class SelteBexPlayer : Form
 
     static readonly Color Ink = Color.FromArgb(33, 33, 33), GreenDark = Color.FromArgb(27, 94, 32);
     static class Session { public static readonly bool PlayerMode = true; }
-    readonly TextBox mutex;
+    readonly TextBox adminToken;
     static Label Line(string text, int top) { return new Label { Text = text, Left = 12, Top = top, AutoSize = true }; }
     static ComboBox Combo(int left, int top, int width) { return new ComboBox { Left = left, Top = top, Width = width, DropDownStyle = ComboBoxStyle.DropDownList }; }
-    static Button B(string text, int left) { return new Button { Text = text, Left = left, FlatStyle = FlatStyle.Flat }; }
+    static Button FlatButton(string text, int left) { return new Button { Text = text, Left = left, FlatStyle = FlatStyle.Flat }; }
     static void StyleDialog(Form dialog, bool sizable, bool help) { PortalBrand.Dark(dialog); }
 
     static class SelteBexApi
@@ -239,12 +239,12 @@ internal partial class SelteBexPlayer : Form
 
     struct IoCounters
     {
-        public ulong A;
-        public ulong B;
-        public ulong C;
-        public ulong D;
-        public ulong E;
-        public ulong F;
+        public ulong ReadOperations;
+        public ulong WriteOperations;
+        public ulong OtherOperations;
+        public ulong ReadBytes;
+        public ulong WriteBytes;
+        public ulong OtherBytes;
     }
 
     delegate IntPtr KeyboardHook(int code, IntPtr message, IntPtr data);

@@ -554,14 +554,14 @@ internal partial class SelteBexPlayer : Form
         if (video == IntPtr.Zero || !IsWindow(video) || showingDetails || closing) return;
         RaisePopup();
         InstallCloseKey();
-        uint owner;
-        uint ownerProcess = GetWindowThreadProcessId(video, out owner);
+        uint ownerProcess;
+        uint ownerThread = GetWindowThreadProcessId(video, out ownerProcess);
         uint me = GetCurrentThreadId();
         bool attached = false;
         try
         {
-            if (ownerProcess != me)
-                attached = AttachThreadInput(me, ownerProcess, true);
+            if (ownerThread != me)
+                attached = AttachThreadInput(me, ownerThread, true);
             SetForegroundWindow(Handle);
             SetFocus(video);
             state.Text = GetFocus() == video
@@ -570,7 +570,7 @@ internal partial class SelteBexPlayer : Form
         }
         finally
         {
-            if (attached) AttachThreadInput(me, ownerProcess, false);
+            if (attached) AttachThreadInput(me, ownerThread, false);
         }
     }
 

@@ -128,9 +128,9 @@ partial class SelteBexPlayer : Form
         Controls.Add(screen); Controls.Add(state); Controls.Add(bar); Controls.Add(memberInfo);
         progress.Dock = DockStyle.Fill; progress.TextAlign = ContentAlignment.MiddleCenter; progress.Font = new Font("Segoe UI", 18); progress.ForeColor = Color.FromArgb(91, 60, 145); progress.BackColor = screen.BackColor; engineUi.Dock = DockStyle.Fill; engineUi.Visible = false; screen.Controls.Add(engineUi); screen.Controls.Add(progress);
         AddRemoteButtons();
-        details.Text = memberDeferred ? "예약 종료" : "원격 종료"; details.AutoSize = true;
-        details.Click += delegate { if (memberDeferred) ShowEndSchedule(); else Close(); };
-        bar.Controls.Add(details);
+        endButton.Text = memberDeferred ? "예약 종료" : "원격 종료"; endButton.AutoSize = true;
+        endButton.Click += delegate { if (memberDeferred) ShowEndSchedule(); else Close(); };
+        bar.Controls.Add(endButton);
         if (memberDeferred) {
             endScheduleTimer.Tick += delegate { RefreshEndSchedule(); };
             endScheduleTimer.Start();
@@ -176,7 +176,7 @@ partial class SelteBexPlayer : Form
                 AddQualityMenu();
             }
             AddRemoteButtons();
-            bar.Controls.Add(details);
+            bar.Controls.Add(endButton);
         }
         memberInfo.BackColor = Color.FromArgb(48, 40, 60); memberInfo.ForeColor = PortalBrand.Accent;
         memberInfo.Font = new Font("맑은 고딕", 10, FontStyle.Bold);

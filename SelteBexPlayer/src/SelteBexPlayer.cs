@@ -363,7 +363,7 @@ internal partial class SelteBexPlayer : Form
         }
         private void RefreshEndSchedule() {
             if (!memberDeferred) { return; }
-            details.Text = PortalLocale.T(endScheduleId == null ? "예약 종료" : "예약 종료 · 설정됨");
+            endButton.Text = PortalLocale.T(endScheduleId == null ? "예약 종료" : "예약 종료 · 설정됨");
             if (endScheduleDialog == null || endScheduleDialog.IsDisposed) { return; }
             endScheduleStatus.Text = EndScheduleText();
             bool active = endScheduleSupported && !endScheduleBusy && !endScheduleEnding
@@ -406,7 +406,7 @@ internal partial class SelteBexPlayer : Form
 
         private readonly Panel engineUi = new Panel();
         private readonly Label progress = new Label();
-        private readonly Button details = new Button();
+        private readonly Button endButton = new Button();
         private Button qualityButton;
         private Form qualityDialog;
         private DateTime connectingSince;
