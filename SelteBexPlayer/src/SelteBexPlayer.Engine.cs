@@ -65,7 +65,7 @@ bool ReturnToStandby(){
   for(int i=0;i<controls.Length;i++){layout.Controls.Add(new Label{Text=labels[i],AutoSize=true,Padding=new Padding(0,5,0,0)},0,i+1);layout.Controls.Add(controls[i],1,i+1);} 
   var buttons=new FlowLayoutPanel{Dock=DockStyle.Fill,FlowDirection=FlowDirection.RightToLeft,AutoSize=true,Padding=new Padding(0,12,0,0)};
   var close=new Button{Text="닫기",AutoSize=true};close.Click+=delegate{dialog.Close();};
-  var apply=new Button{Name="quality-apply",Text="이 PC에 적용",AutoSize=true};apply.Click+=delegate{bool accepted=ApplyQuality(size.Text.Split(' ')[0],int.Parse(frames.Text),int.Parse(bandwidth.Text));if(accepted)dialog.Close();};
+  var apply=new Button{Name="quality-apply",Text="이 PC에 적용",AutoSize=true};apply.Click+=delegate{if(ApplyQuality(size.Text.Split(' ')[0],int.Parse(frames.Text),int.Parse(bandwidth.Text)))dialog.Close();};
   buttons.Controls.Add(close);buttons.Controls.Add(apply);layout.Controls.Add(buttons,0,5);layout.SetColumnSpan(buttons,2);dialog.Controls.Add(layout);dialog.CancelButton=close;
   PortalBrand.Dark(dialog);PortalLocale.Attach(dialog);
   return dialog;

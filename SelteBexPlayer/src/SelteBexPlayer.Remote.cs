@@ -65,15 +65,14 @@ internal partial class SelteBexPlayer : Form
         int[] preset = { 30, 60, 120, 360 };
         foreach (int value in preset)
         {
-            var minutes = value;
             var button = new Button { Text = value == 30 ? "30분" : (value / 60) + "시간", AutoSize = true };
-            button.Click += delegate { endHours.Value = minutes / 60; endMinutes.Value = minutes % 60; RequestEndSchedule(false); };
+            button.Click += delegate { endHours.Value = value / 60; endMinutes.Value = value % 60; RequestEndSchedule(false); };
             presets.Controls.Add(button);
         }
         panel.Controls.Add(presets, 0, 2);
 
         var custom = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill };
-        endHours = new NumericUpDown { Minimum = 0, Maximum = 168, Value = 1, Width = CursorSizeDefault, AccessibleName = "시간" };
+        endHours = new NumericUpDown { Minimum = 0, Maximum = 168, Value = 1, Width = 75, AccessibleName = "시간" };
         endMinutes = new NumericUpDown { Minimum = 0, Maximum = 59, Value = 0, Width = 70, AccessibleName = "분" };
         custom.Controls.Add(endHours);
         custom.Controls.Add(new Label { Text = "시간", AutoSize = true, Padding = new Padding(0, 5, 0, 0) });

@@ -91,8 +91,7 @@ partial class SelteBexPlayer : Form
         BackColor = PortalBrand.Background;
         KeyPreview = true;
         bar.Dock = DockStyle.Top; bar.Height = 76; bar.AutoSize = true; bar.AutoSizeMode = AutoSizeMode.GrowAndShrink; bar.Padding = new Padding(8); bar.BackColor = BackColor;
-        Image logo = PortalBrand.Logo();
-        bar.Controls.Add(new PictureBox { Image = logo, SizeMode = PictureBoxSizeMode.Zoom, Width = 60, Height = 60 });
+        bar.Controls.Add(new PictureBox { Image = PortalBrand.Logo(), SizeMode = PictureBoxSizeMode.Zoom, Width = 60, Height = 60 });
         AddCombo(bar, "프레임", fps, new[] { "6", "12", "24", "30", "60", "90", "120" }, Get("--fps", "60"));
         string qualityChoice = Get("--resolution", "") == "854x480" ? "480p" : args.Contains("--720") ? "720p" : "1080p";
         if (args.RemoveAll(x => x == "--1440" || x == "--4K") > 0 && !args.Contains("--1080") && !args.Contains("--720")) args.Add("--1080");
