@@ -370,6 +370,11 @@ public class PlayerJobTests
             p.Send("close");
             p.WaitFor("^FAST_IDLE$");
             Eventually(() => p.Engines().SequenceEqual(new[] { low }), "high engine ended");
+            Thread.Sleep(5000);
+            Assert.False(p.P.HasExited, "the standby ended after close");
+            int mark = p.Mark;
+            p.Send("open " + Token() + " 30 3000 480p 0");
+            p.WaitFor("^FAST_OPEN$", 20000, mark);
         }
     }
 

@@ -150,7 +150,7 @@ partial class SelteBexPlayer : Form
             if (!configurationChanged && !hardClose && e.CloseReason == CloseReason.UserClosing && ReturnToStandby()) { e.Cancel = true; return; }
             if (reusable && !trialLimited && !configurationChanged && !hardClose && !parking && !parked && video != IntPtr.Zero && IsWindow(video) && engine != null && !engine.HasExited) { e.Cancel = true; ParkEngine(); return; }
             closing = true;
-            Task.Delay(2500).ContinueWith(t => Environment.Exit(0));
+            if (!fastChild) Task.Delay(2500).ContinueWith(t => Environment.Exit(0));
             idleExitTimer.Dispose();
             if (reuseFile != null) { File.Delete(reuseFile); File.Delete(reuseFile + ".idle"); }
             if (keyboardHook != IntPtr.Zero) { UnhookWindowsHookEx(keyboardHook); keyboardHook = IntPtr.Zero; }
